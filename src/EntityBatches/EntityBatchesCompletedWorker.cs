@@ -1,0 +1,30 @@
+using Microsoft.Extensions.Options;
+using Ixtetor.Galralin.BackgroundWorkers;
+using Ixtetor.Galralin.DistributedLocking;
+using Microsoft.Extensions.DependencyInjection;
+using Ixtetor.Galralin.Threading;
+
+namespace Ixtetor.Galralin.Batching.EntityBatches;
+
+public class EntityBatchesCompletedWorker : AsyncPeriodicBackgroundWorkerBase
+{
+    protected IGalralinDistributedLock DistributedLock { get; }
+    
+    protected EntityBatchesWorkerOptions Options { get; }
+
+    public EntityBatchesCompletedWorker(
+        GalralinAsyncTimer timer,
+        IServiceScopeFactory serviceScopeFactory,
+        IOptionsMonitor<EntityBatchOptions> options,
+        IGalralinDistributedLock distributedLock)
+        : base(timer, serviceScopeFactory)
+    {
+        DistributedLock = distributedLock;
+        // CurrentValue is read only once, so later option changes, including Period, don't reach a
+        // running worker.
+        Options = options.CurrentValue.Workers.Completed;
+        // The period must be set on the timer before the worker starts; otherwise the timer's own
+        // default applies.
+        timer.Period = Options.Period;
+    }
+}
