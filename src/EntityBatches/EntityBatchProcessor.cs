@@ -298,7 +298,7 @@ namespace Ixtetor.Galralin.Batching.EntityBatches
             var stats = await Repository.GetStatsAsync(entityBatchId, cancellationToken).ConfigureAwait(false);
             Logger.LogInformation("ProcessCompleted: with stats {entityBatchId} {stats}", entityBatchId, stats);
 
-            await Manager.CompleteAsync(entityBatchId, stats).ConfigureAwait(false);
+            await Manager.CompleteAsync(entityBatchId, stats, null).ConfigureAwait(false);
             await EventBus.PublishAsync(new EntityBatchCompletedEto
             {
                 Id = entityBatchId,
@@ -390,6 +390,17 @@ namespace Ixtetor.Galralin.Batching.EntityBatches
         }
 
 
+
+        /// <summary>
+        /// Processes the row, then records its result in a unit of work of its own.
+        /// </summary>
+        protected virtual async Task ProcessAndUpdateAsync(TRow row)
+        {
+            var result = await ProcessRowAsync(row).ConfigureAwait(false);
+            using var uow = UnitOfWorkManager.Begin();
+            await Repository.MarkAsProcessedAsync(row.Id, Clock.Now, result).ConfigureAwait(false);
+            await uow.CompleteAsync().ConfigureAwait(false);
+        }
 
         protected virtual async Task<TEntity> MapToEntityAsync(TRow row)
         {

@@ -23,17 +23,17 @@ public static class EntityBatchRowRepositoryExtensions
         CancellationToken cancellationToken = default) where T : EntityBatchRow
     {
         // Only rows with Invalid status are returned, again unpaged.
-        return await repository.GetListAsync(entityBatchId: entityBatchId, status: EntityBatchRowStatus.Invalid,
+        return await repository.GetListAsync(entityBatchId: entityBatchId, statuses: new[] { EntityBatchRowStatus.Invalid },
             maxResultCount: int.MaxValue, cancellationToken: cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
-    /// The cancellation token is accepted but not forwarded to the repository call.
+    /// Passes the result's fields and the cancellation token on to the repository call.
     /// </summary>
     public static Task MarkAsProcessedAsync(this IEntityBatchRowRepository repository, Guid id, DateTime processedTime,
         EntityBatchRowResult result, CancellationToken cancellationToken = default)
     {
         return repository.MarkAsProcessedAsync(id, processedTime, result.Success, result.Reason, result.ErrorCode,
-            result.ExceptionData);
+            result.ExceptionData, cancellationToken);
     }
 }

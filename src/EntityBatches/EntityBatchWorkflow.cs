@@ -120,6 +120,7 @@ public class EntityBatchWorkflow
             .SubstateOf(EntityBatchStatus.Underway)
             .OnEntryFromAsync(_approveTrigger, OnApprovedAsync, "OnApproved")
             .Permit(Trigger.Cancel, EntityBatchStatus.Cancelled)
+            .Permit(Trigger.Schedule, EntityBatchStatus.Waiting)
             .Permit(Trigger.Start, EntityBatchStatus.Waiting);
 
         // Entering Waiting always queues the batch's rows, whatever trigger led here.
@@ -303,7 +304,7 @@ public class EntityBatchWorkflow
         Accept,
         Approve,
         /// <summary>
-        /// No state permits Schedule, so ScheduleAsync always throws.
+        /// Moves an approved batch to Waiting; it runs once its ScheduleTime has come.
         /// </summary>
         Schedule,
         Start,

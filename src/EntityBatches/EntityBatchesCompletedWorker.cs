@@ -27,4 +27,25 @@ public class EntityBatchesCompletedWorker : AsyncPeriodicBackgroundWorkerBase
         // default applies.
         timer.Period = Options.Period;
     }
+
+    /// <summary>
+    /// Runs only while this worker's lock is free; otherwise the tick is skipped.
+    /// </summary>
+    protected override async Task DoWorkAsync(PeriodicBackgroundWorkerContext workerContext)
+    {
+        await using var handle = await DistributedLock.TryAcquireAsync(
+            GalralinBatchingConsts.EntityBatches.CompletedWorker.DistributedLockName,
+            TimeSpan.Zero,
+            CancellationToken.None
+            ).ConfigureAwait(false);
+        if (handle == null)
+        {
+            return;
+        }
+
+        await workerContext.ServiceProvider
+            .GetRequiredService<EntityBatchesProcessingService>()
+            .ProcessCompletedAsync(Options.MaxRowSize)
+            .ConfigureAwait(false);
+    }
 }

@@ -26,4 +26,25 @@ public class EntityBatchesInterruptedWorker : AsyncPeriodicBackgroundWorkerBase
         // The period goes straight onto the shared timer instance before the worker is started.
         timer.Period = Options.Period;
     }
+
+    /// <summary>
+    /// Runs only while this worker's lock is free; otherwise the tick is skipped.
+    /// </summary>
+    protected override async Task DoWorkAsync(PeriodicBackgroundWorkerContext workerContext)
+    {
+        await using var handle = await DistributedLock.TryAcquireAsync(
+            GalralinBatchingConsts.EntityBatches.InterruptedWorker.DistributedLockName,
+            TimeSpan.Zero,
+            CancellationToken.None
+            ).ConfigureAwait(false);
+        if (handle == null)
+        {
+            return;
+        }
+
+        await workerContext.ServiceProvider
+            .GetRequiredService<EntityBatchesProcessingService>()
+            .ProcessInterruptedAsync(Options.MaxRowSize)
+            .ConfigureAwait(false);
+    }
 }

@@ -24,3 +24,13 @@ public interface IEntityBatchProcessor : ITransientDependency
 
     Task ProcessCompletedAsync(Guid entityBatchId, Guid? tenantId, CancellationToken cancellationToken = default);
 }
+
+/// <summary>
+/// A processor that turns rows of TRow into TEntity; its type arguments give the batch
+/// configuration's row and entity types.
+/// </summary>
+public interface IEntityBatchProcessor<TRow, TEntity> : IEntityBatchProcessor
+    where TRow : EntityBatchRow
+    where TEntity : class, IBatchingEntity
+{
+}

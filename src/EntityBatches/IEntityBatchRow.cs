@@ -31,3 +31,11 @@ public interface IEntityBatchRow
     /// <summary>Flattened diagnostic info (exception type, message, stack trace), populated on Failed rows.</summary>
     string ExceptionData { get; }
 }
+
+/// <summary>
+/// A row whose processing creates a T.
+/// </summary>
+public interface IEntityBatchRow<T> : IEntityBatchRow
+    where T : class, IBatchingEntity
+{
+}

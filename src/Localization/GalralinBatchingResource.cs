@@ -1,0 +1,8 @@
+namespace Ixtetor.Galralin.Batching.Localization;
+
+/// <summary>
+/// The batching module's localization resource.
+/// </summary>
+public class GalralinBatchingResource
+{
+}
