@@ -54,15 +54,28 @@ public abstract class BatchingTestBase : IAsyncLifetime
         await Application.DisposeAsync();
     }
 
+    protected async Task<EntityBatch> CreateDraftBatchAsync()
+    {
+        var configuration = Services.GetRequiredService<IOptions<GalralinEntityBatchOptions>>().Value.Entities.Get<ProductBatchRow>();
+        return await Batches.InsertAsync(new EntityBatch(Guid.NewGuid(), configuration.EntityName, configuration.RowTypeName, "Products", "Test products"));
+    }
+
+    /// <summary>
+    /// A batch imported and being parsed.
+    /// </summary>
+    protected async Task<EntityBatch> CreateParsingBatchAsync()
+    {
+        var batch = await CreateDraftBatchAsync();
+        await Manager.ImportAsync(batch.Id, UserId, "products.csv", "file-token", null);
+        return await Manager.ParseAsync(batch.Id, UserId, null);
+    }
+
     /// <summary>
     /// A batch imported and parsed with one valid row per SKU.
     /// </summary>
     protected async Task<EntityBatch> CreateParsedBatchAsync(params string[] skus)
     {
-        var configuration = Services.GetRequiredService<IOptions<GalralinEntityBatchOptions>>().Value.Entities.Get<ProductBatchRow>();
-        var batch = await Batches.InsertAsync(new EntityBatch(Guid.NewGuid(), configuration.EntityName, configuration.RowTypeName, "Products", "Test products"));
-        await Manager.ImportAsync(batch.Id, UserId, "products.csv", "file-token", null);
-        await Manager.ParseAsync(batch.Id, UserId, null);
+        var batch = await CreateParsingBatchAsync();
         foreach (var sku in skus)
         {
             await Rows.InsertAsync(new ProductBatchRow(Guid.NewGuid(), batch.Id, sku, "Product " + sku, 1m));
