@@ -13,7 +13,9 @@ using Ixtetor.Galralin.Modularity;
 // (sku,name,price with a header line) through the batch workflow.
 if (args.Length == 0 || !File.Exists(args[0]))
 {
-    Console.Error.WriteLine("Usage: dotnet run --project example/Ixtetor.Galralin.Batching.Example -- <products.csv>: the file does not exist.");
+    Console.Error.WriteLine(args.Length == 0
+        ? "Usage: dotnet run --project example/Ixtetor.Galralin.Batching.Example -- <products.csv>"
+        : $"{args[0]} does not exist.");
     return 1;
 }
 

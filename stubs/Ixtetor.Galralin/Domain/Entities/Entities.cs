@@ -71,12 +71,9 @@ namespace Ixtetor.Galralin.Domain.Entities
 
     public class EntityNotFoundException : GalralinException
     {
-        public Type EntityType { get; }
-
         public EntityNotFoundException(Type entityType)
             : base($"There is no such an entity of type {entityType.FullName}.")
         {
-            EntityType = entityType;
         }
     }
 }
