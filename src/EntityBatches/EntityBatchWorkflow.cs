@@ -79,7 +79,10 @@ public class EntityBatchWorkflow
             .PermitReentry(Trigger.Import)
             .OnEntryFrom(_importTrigger, OnImported, "OnImported")
             .Permit(Trigger.Parse, EntityBatchStatus.Parsing)
-            .Permit(Trigger.CompleteParse, EntityBatchStatus.ParsingSucceed);
+            .PermitIf(_completeParseTrigger, EntityBatchStatus.ParsingSucceed, (result, token) => result,
+                "Parse success")
+            .PermitIf(_completeParseTrigger, EntityBatchStatus.ParsingFailed, (result, token) => result == false,
+                "Parse failed");
 
         _machine.Configure(EntityBatchStatus.Parsing)
             .SubstateOf(EntityBatchStatus.Unspecified)

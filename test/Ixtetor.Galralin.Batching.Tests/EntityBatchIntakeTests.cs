@@ -21,6 +21,12 @@ public class EntityBatchIntakeTests : BatchingTestBase
         Assert.Equal(EntityBatchStatus.Invalid, byToken.Status);
         Assert.Equal("invalid-rows", byToken.GetInvalidRowsToken());
 
+        var unparsed = await CreateDraftBatchAsync();
+        await Manager.ImportAsync(unparsed.Id, UserId, "products.csv", "file-token", null);
+        unparsed = await Manager.CompleteParseAsync(unparsed.Id, UserId, "invalid-rows", null);
+        Assert.Equal(EntityBatchStatus.Invalid, unparsed.Status);
+        Assert.Equal("invalid-rows", unparsed.GetInvalidRowsToken());
+
         var byCounts = await CreateParsingBatchAsync();
         var invalidRow = new ProductBatchRow(Guid.NewGuid(), byCounts.Id, "A-2", "Lamp", 0m);
         invalidRow.SetStatus(EntityBatchRowStatus.Invalid, "No price");
