@@ -95,10 +95,10 @@ public class EntityBatchConfiguration
 
     private static string GetEntityBatchName(Type rowType)
     {
-        if (rowType.GetCustomAttributes(typeof(EntityBatchAttribute), true).FirstOrDefault() is EntityBatchAttribute hubAttribute &&
-            hubAttribute.Name != null)
+        if (rowType.GetCustomAttributes(typeof(EntityBatchAttribute), true).FirstOrDefault() is EntityBatchAttribute entityBatchAttribute &&
+            entityBatchAttribute.Name != null)
         {
-            return hubAttribute.Name;
+            return entityBatchAttribute.Name;
         }
 
         return rowType.Name.RemovePostFix("BatchRow");

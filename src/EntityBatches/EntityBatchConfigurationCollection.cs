@@ -55,13 +55,13 @@ public class EntityBatchConfigurationCollection
     /// <exception cref="GalralinException">Thrown when no configuration is defined for the given type.</exception>
     public EntityBatchConfiguration Get(Type rowType)
     {
-        var hubConfiguration = Find(rowType);
-        if (hubConfiguration == null)
+        var configuration = Find(rowType);
+        if (configuration == null)
         {
             throw new GalralinException("Undefined entity batch for the processor row type: " + rowType.AssemblyQualifiedName);
         }
 
-        return hubConfiguration;
+        return configuration;
     }
 
     /// <summary>
@@ -72,13 +72,13 @@ public class EntityBatchConfigurationCollection
     /// <exception cref="GalralinException">Thrown when no configuration is defined for the given name.</exception>
     public EntityBatchConfiguration Get(string name)
     {
-        var hubConfiguration = Find(name);
-        if (hubConfiguration == null)
+        var configuration = Find(name);
+        if (configuration == null)
         {
             throw new GalralinException("Undefined entity batch for the processor name: " + name);
         }
 
-        return hubConfiguration;
+        return configuration;
     }
 
     /// <summary>
@@ -89,13 +89,13 @@ public class EntityBatchConfigurationCollection
     /// <exception cref="GalralinException">Thrown when no configuration is defined for the given entity name.</exception>
     public EntityBatchConfiguration GetByEntity(string name)
     {
-        var hubConfiguration = FindByEntity(name);
-        if (hubConfiguration == null)
+        var configuration = FindByEntity(name);
+        if (configuration == null)
         {
             throw new GalralinException("Undefined entity batch for the processor entity name: " + name);
         }
 
-        return hubConfiguration;
+        return configuration;
     }
 
     /// <summary>
@@ -117,14 +117,14 @@ public class EntityBatchConfigurationCollection
     {
         // Lookup order is row type name, then entity name, then batch name, so when names overlap
         // across configurations the row type name wins.
-        if (_entityConfigurationsByRowTypeName.TryGetValue(name, out var configByEntityName))
+        if (_entityConfigurationsByRowTypeName.TryGetValue(name, out var configByRowTypeName))
         {
-            return configByEntityName;
+            return configByRowTypeName;
         }
         
-        if (_entityConfigurationsByEntityName.TryGetValue(name, out var configByProcessorRowTypeName))
+        if (_entityConfigurationsByEntityName.TryGetValue(name, out var configByEntityName))
         {
-            return configByProcessorRowTypeName;
+            return configByEntityName;
         }
         
         return _entityConfigurationsByName.GetOrDefault(name);
