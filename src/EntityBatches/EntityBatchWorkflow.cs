@@ -188,9 +188,9 @@ public class EntityBatchWorkflow
         // For CompleteParse position 1 holds the invalid rows token, which is recorded here as the
         // reason.
         if (transition.Parameters.Length > 1 &&
-            transition.Parameters[1] is string parameter2)
+            transition.Parameters[1] is string reasonText)
         {
-            reason = parameter2;
+            reason = reasonText;
         }
 
         // The record captures the entity version at the time of the transition.
