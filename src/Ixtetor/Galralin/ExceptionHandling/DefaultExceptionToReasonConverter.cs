@@ -45,30 +45,30 @@ public class DefaultExceptionToReasonConverter : IExceptionToReasonConverter, IT
             return localizeErrorMessage.LocalizeMessage(new LocalizationContext(scope.ServiceProvider));
         }
 
-        if (exception is not IHasErrorCode hasErrorCodeResult)
+        if (exception is not IHasErrorCode hasErrorCode)
         {
             return null;
         }
 
         // Codes without a colon carry no namespace prefix, so there is nothing to map them to a
         // resource.
-        if (hasErrorCodeResult.Code.IsNullOrWhiteSpace() ||
-            !hasErrorCodeResult.Code.Contains(':'))
+        if (hasErrorCode.Code.IsNullOrWhiteSpace() ||
+            !hasErrorCode.Code.Contains(':'))
         {
             return null;
         }
 
         // Only the part before the first colon picks the resource, but the full code is the lookup
         // key. Example: "Batch:0042" maps via "Batch" and looks up "Batch:0042".
-        var code = hasErrorCodeResult.Code.Split(':')[0];
-        var localizationResourceType = LocalizationOptions.ErrorCodeNamespaceMappings.GetOrDefault(code);
+        var codeNamespace = hasErrorCode.Code.Split(':')[0];
+        var localizationResourceType = LocalizationOptions.ErrorCodeNamespaceMappings.GetOrDefault(codeNamespace);
         if (localizationResourceType == null)
         {
             return null;
         }
 
         var localizer = StringLocalizerFactory.Create(localizationResourceType);
-        var localizedString = localizer[hasErrorCodeResult.Code];
+        var localizedString = localizer[hasErrorCode.Code];
 
         // A missing key yields null rather than the key text, so callers fall back to the
         // exception's own message.
